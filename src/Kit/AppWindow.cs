@@ -317,7 +317,7 @@ namespace LanmeLio.Kit
             ContentChanged();
         }
 
-        private int DetailWidth(int width) { return Math.Max(T.S(100), width - Pad * 2 - T.S(8)); }
+        private int DetailWidth(int width) { return Math.Max(T.S(100), width - Pad * 2); }
 
         public override int MeasureHeight(int width)
         {
@@ -328,7 +328,7 @@ namespace LanmeLio.Kit
 
         protected override void LayoutChildren()
         {
-            int x = Pad + T.S(8);
+            int x = Pad;
             int y = Pad + TitleHeight + Ui.WrappedHeight(detail, T.Body, DetailWidth(Width)) + T.S(16);
             foreach (FlatButton b in actions)
             {
@@ -341,7 +341,7 @@ namespace LanmeLio.Kit
         {
             Ui.Fill(g, new RectangleF(T.S(8), Pad, T.S(4), Height - Pad * 2), T.F(2), Palette.Of(tone));
             Ui.Wrapped(g, detail, T.Body, Palette.Muted,
-                new Rectangle(Pad + T.S(8), Pad + TitleHeight, DetailWidth(Width), Height));
+                new Rectangle(Pad, Pad + TitleHeight, DetailWidth(Width), Height));
         }
     }
 
