@@ -15,7 +15,11 @@ namespace LanmeLio.Kit
         {
             try
             {
-                using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { }
+                // Mono's shell execute finds no browser on Linux, so there the desktop's opener is run.
+                ProcessStartInfo start = Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }
+                    : new ProcessStartInfo(url) { UseShellExecute = true };
+                using (Process.Start(start)) { }
             }
             // With no browser registered, the user can still copy the address by hand.
             catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is FileNotFoundException)
