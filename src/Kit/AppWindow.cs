@@ -94,20 +94,15 @@ namespace LanmeLio.Kit
         {
             UseWaitCursor = true;
             MessageCard busy = new MessageCard(T, Tone.Info, title, detail);
-            Show(new CardBase[] { busy });
+            ShowCards(new CardBase[] { busy });
         }
 
         public MessageCard ShowMessage(Tone tone, string title, string detail)
         {
             MessageCard card = new MessageCard(T, tone, title, detail);
-            Show(new CardBase[] { card });
+            ShowCards(new CardBase[] { card });
             ContentReady();
             return card;
-        }
-
-        public void ShowCards(CardBase[] list)
-        {
-            Show(list);
         }
 
         /// <summary>Ends the busy state once the page holds what was loaded.</summary>
@@ -116,7 +111,8 @@ namespace LanmeLio.Kit
             UseWaitCursor = false;
         }
 
-        private void Show(CardBase[] list)
+        /// <summary>Replaces the page with these cards.</summary>
+        public void ShowCards(CardBase[] list)
         {
             page.SuspendLayout();
             // Cards that stay on the new page are kept; the rest are taken off (not disposed, as
@@ -194,8 +190,6 @@ namespace LanmeLio.Kit
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            // Visible reads false for every button until the window is shown.
-            Header.LayoutButtons();
             Relayout();
         }
     }
