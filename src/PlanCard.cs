@@ -166,6 +166,7 @@ namespace LanmeLio.PowerPlanner
             // Clearing the cached theme makes the next layout apply fonts and check heights to the
             // new rows.
             fontTheme = null;
+            add.Enabled = rows.Count(delegate(Row r) { return r.Device.Custom; }) < MaxCustom;
             UpdatePresetLook();
             UpdateTabOrder();
             LayoutChildren();
@@ -299,8 +300,8 @@ namespace LanmeLio.PowerPlanner
         {
             string name = (newName.Text ?? "").Trim();
             if (name.Length == 0) { newName.Focus(); return; }
-            // At most MaxCustom custom rows. The add button is disabled to match here and in
-            // RemoveRow.
+            // At most MaxCustom custom rows. The add button is disabled to match here, in
+            // RemoveRow and in SetDevices.
             if (rows.Count(delegate(Row r) { return r.Device.Custom; }) >= MaxCustom) return;
 
             double watts;
