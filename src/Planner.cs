@@ -10,7 +10,26 @@ using LanmeLio.Kit;
 namespace LanmeLio.PowerPlanner {
 // ---- Line items and results --------------------------------------------
 
-internal sealed class Device { public Device(string key,string name,double watts,double peak,bool on){Key=key;Name=name;Watts=watts;PeakWatts=peak;On=on;} public string Key{get;private set;} public string Name{get;set;} public bool On{get;set;} public double Watts{get;set;} public double PeakWatts{get;set;} public double Hours{get;set;} public bool Usb{get;set;} public bool Custom{get;set;} public string Badge{get;set;} public Tone BadgeTone{get;set;} public Func<double,double> HoursRule{get;set;} public bool IsPc{get{return Key=="pc";}} public bool Active{get{return On&&Hours>0&&Watts>0;}} public double Wh{get{return Active?Watts*Hours:0;}} public double Peak{get{return Math.Max(PeakWatts,Watts);}} public double DefaultHours(double planHours){return HoursRule==null?planHours:HoursRule(planHours);} }
+internal sealed class Device
+{
+    public Device(string key, string name, double watts, double peak, bool on) { Key = key; Name = name; Watts = watts; PeakWatts = peak; On = on; }
+    public string Key { get; private set; }
+    public string Name { get; set; }
+    public bool On { get; set; }
+    public double Watts { get; set; }
+    public double PeakWatts { get; set; }
+    public double Hours { get; set; }
+    public bool Usb { get; set; }
+    public bool Custom { get; set; }
+    public string Badge { get; set; }
+    public Tone BadgeTone { get; set; }
+    public Func<double, double> HoursRule { get; set; }
+    public bool IsPc { get { return Key == "pc"; } }
+    public bool Active { get { return On && Hours > 0 && Watts > 0; } }
+    public double Wh { get { return Active ? Watts * Hours : 0; } }
+    public double Peak { get { return Math.Max(PeakWatts, Watts); } }
+    public double DefaultHours(double planHours) { return HoursRule == null ? planHours : HoursRule(planHours); }
+}
 
 internal sealed class PlanResult
 {
