@@ -43,14 +43,14 @@ namespace LanmeLio.PowerPlanner
             m = Regex.Match(n, @"\bi[3579][\s-]+(\d{4,5})([A-Z]{0,2}\d?)\b", I);
             if (m.Success)
             {
-                string mm = m.Groups[1].Value;
+                string model = m.Groups[1].Value;
                 string suf = m.Groups[2].Value.ToUpperInvariant();
                 // The generation is the first two digits of a five-digit number ("12700" gives
                 // 12), or of a four-digit number starting with 1 whose suffix starts with U, P, G
                 // or Y ("1135G7" gives 11); otherwise it is the first digit ("8700K" gives 8).
-                int gen = mm.Length == 5 ? int.Parse(mm.Substring(0, 2))
-                        : (mm[0] == '1' && suf.Length > 0 && "UPGY".IndexOf(suf[0]) >= 0) ? int.Parse(mm.Substring(0, 2))
-                        : mm[0] - '0';
+                int gen = model.Length == 5 ? int.Parse(model.Substring(0, 2))
+                        : (model[0] == '1' && suf.Length > 0 && "UPGY".IndexOf(suf[0]) >= 0) ? int.Parse(model.Substring(0, 2))
+                        : model[0] - '0';
                 bool hiGen = gen >= 10;
                 if (suf.StartsWith("K")) { d.Tdp = hiGen ? 125 : 95; d.Boost = hiGen ? 2.0 : 1.2; }
                 else if (suf == "X" || suf == "XE") { d.Tdp = 140; d.Boost = 1.3; }
@@ -78,7 +78,7 @@ namespace LanmeLio.PowerPlanner
             // Ryzen "7 7700X", "5 5600GT", "9 7940HS"
             if ((m = Regex.Match(n, @"Ryzen\s+\d\s+(?:PRO\s+)?(\d{4})([A-Z0-9]{0,4})\b", I)).Success)
             {
-                int mm = int.Parse(m.Groups[1].Value);
+                int model = int.Parse(m.Groups[1].Value);
                 string suf = m.Groups[2].Value.ToUpperInvariant();
                 d.Boost = 1.35;
                 if (suf.StartsWith("HX")) { d.Tdp = 55; d.Mobile = true; d.Boost = 1.4; }
@@ -86,7 +86,7 @@ namespace LanmeLio.PowerPlanner
                 else if (suf.StartsWith("H")) { d.Tdp = 45; d.Mobile = true; d.Boost = 1.4; }
                 else if (suf.StartsWith("U")) { d.Tdp = 15; d.Mobile = true; d.Boost = 2.0; }
                 else if (suf == "GE" || suf == "E") { d.Tdp = 35; }
-                else if (suf.StartsWith("X")) d.Tdp = (mm / 1000 >= 7 && (mm / 100 % 10) >= 9) ? 170 : 105;
+                else if (suf.StartsWith("X")) d.Tdp = (model / 1000 >= 7 && (model / 100 % 10) >= 9) ? 170 : 105;
                 else d.Tdp = 65;
                 return d;
             }
@@ -251,15 +251,15 @@ namespace LanmeLio.PowerPlanner
             }
 
             double ramGb = m.TotalRamBytes / 1024.0 / 1024.0 / 1024.0;
-            PartEstimate ot = new PartEstimate();
-            ot.Part = "Board";
-            ot.Name = "Motherboard, " + (m.TotalRamBytes > 0 ? Fmt.Memory(m.TotalRamBytes) + " RAM, " : "memory, ") + "drives, fans";
+            PartEstimate board = new PartEstimate();
+            board.Part = "Board";
+            board.Name = "Motherboard, " + (m.TotalRamBytes > 0 ? Fmt.Memory(m.TotalRamBytes) + " RAM, " : "memory, ") + "drives, fans";
             // A 32 GB desktop gives 22 + 6.4 = 28.4 W typical, and the next line gives 45.44 W
             // peak.
-            ot.Typical = c.Mobile ? 6 + 0.1 * ramGb : 22 + 0.2 * ramGb;
-            ot.Peak = ot.Typical * 1.6;
-            ot.ClassText = "typical for a " + (c.Mobile ? "mini PC" : "desktop");
-            pc.Parts.Add(ot);
+            board.Typical = c.Mobile ? 6 + 0.1 * ramGb : 22 + 0.2 * ramGb;
+            board.Peak = board.Typical * 1.6;
+            board.ClassText = "typical for a " + (c.Mobile ? "mini PC" : "desktop");
+            pc.Parts.Add(board);
 
             double sumT = pc.Parts.Sum(p => p.Typical), sumP = pc.Parts.Sum(p => p.Peak);
             // Component sums are DC power; dividing by 0.88 gives draw at the wall.

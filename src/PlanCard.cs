@@ -514,12 +514,11 @@ namespace LanmeLio.PowerPlanner
             }
 
             int or = Ui.Measure("or", T.Body).Width;
-            // Inside this method, hours is the pixel width of the word, not the plan length.
-            int hours = Ui.Measure("hours", T.Body).Width;
+            int hoursW = Ui.Measure("hours", T.Body).Width;
             int hbox = T.S(86);
             // If the presets, "or", the box and "hours" do not fit on one line, the custom box
             // moves to its own line under the presets.
-            bool wrap = px + T.S(10) + or + T.S(10) + hbox + T.S(8) + hours > Pad + cw;
+            bool wrap = px + T.S(10) + or + T.S(10) + hbox + T.S(8) + hoursW > Pad + cw;
             int cy = wrap ? y + ph + T.S(10) : y;
             int cx = wrap ? Pad : px + T.S(10);
             int cx2 = cx + or + T.S(10);
@@ -689,8 +688,8 @@ namespace LanmeLio.PowerPlanner
                 }
 
                 // Inactive rows show a dash instead of an energy figure.
-                string kwh = d.Active ? Txt.Wh(d.Wh) : "—";
-                RightText(g, kwh, d.Active ? T.BodyBold : T.Body,
+                string energy = d.Active ? Txt.Wh(d.Wh) : "—";
+                RightText(g, energy, d.Active ? T.BodyBold : T.Body,
                     d.Active ? Palette.Text : Palette.Faint,
                     colEnergy + energyW, rowTop + (rowH - textH) / 2);
 

@@ -33,8 +33,8 @@ namespace LanmeLio.PowerPlanner {
 
             // Chassis type outranks the presence of a battery: a laptop with a dead pack is still a laptop, and a
             // desktop whose UPS driver came along for the ride is still a desktop.
-            var enc = Wmi.First("SELECT PCSystemType FROM Win32_ComputerSystem");
-            long type = Wmi.Long(enc, "PCSystemType") ?? 0;
+            var computer = Wmi.First("SELECT PCSystemType FROM Win32_ComputerSystem");
+            long type = Wmi.Long(computer, "PCSystemType") ?? 0;
             var chassis = Wmi.First("SELECT ChassisTypes FROM Win32_SystemEnclosure");
             long[] types = Wmi.Longs(chassis, "ChassisTypes");
             long[] portable = { 8, 9, 10, 11, 12, 14, 18, 21, 30, 31, 32 };
