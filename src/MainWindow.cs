@@ -262,7 +262,7 @@ namespace LanmeLio.PowerPlanner
 
             // The laptop demo finishes with the meter already Done. The peak is rounded up to a
             // whole watt the same way Finish does.
-            if (isDemo && laptop != false)
+            if (isDemo && laptop)
             {
                 // The laptop demo starts with a sample measurement already taken, so every
                 // number on the page is there to look at without waiting for a timer.
@@ -774,9 +774,8 @@ namespace LanmeLio.PowerPlanner
             double[] data = new double[SamplesWanted];
             for (int i = 0; i < SamplesWanted; i++)
                 data[i] = i < samples.Count ? samples[i] : double.NaN;
-            int n = SamplesWanted;
             // Slot i is read at (i + 1) × 2 s, so only 10 s, 20 s … 60 s get a label.
-            List<string> labels = Enumerable.Range(0, n)
+            List<string> labels = Enumerable.Range(0, SamplesWanted)
                 .Select(i => { int t = (i + 1) * SampleSeconds; return t % 10 == 0 ? t + " s" : ""; }).ToList();
             if (state == Meter.Waiting) liveChart.EmptyText = "Unplug the charger: the chart fills in while the laptop runs on battery.";
             else if (state == Meter.Unsupported) liveChart.EmptyText = "Windows gives no discharge readings on this laptop.";

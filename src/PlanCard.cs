@@ -737,7 +737,7 @@ namespace LanmeLio.PowerPlanner
                 RightText(g, Txt.Wh(total), T.BodyBold, Palette.Text,
                     colEnergy + energyW, ty);
                 if (showBars)
-                    Ui.TextFit(g, "÷ 0.85 conversion loss = " + Txt.Wh(total / 0.85) + " needed", T.Small,
+                    Ui.TextFit(g, "÷ 0.85 conversion loss = " + Txt.Wh(total / Planner.Efficiency) + " needed", T.Small,
                         Palette.Muted, barX, ty + T.S(2), Width - Pad - barX);
             }
 

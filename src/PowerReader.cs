@@ -176,6 +176,6 @@ namespace LanmeLio.PowerPlanner {
         /// dropped so rates come out positive, with -12000 giving 12000, and anything above 500000
         /// is discarded.
         /// </summary>
-        static long? ValidRate(long? v) { if (!v.HasValue || v.Value == (long)UnknownRate || v.Value == int.MinValue) { return null; } long a = Math.Abs(v.Value); return a > 500000 ? (long?)null : a; }
+        static long? ValidRate(long? v) { if (!v.HasValue || v.Value == UnknownRate || v.Value == int.MinValue) { return null; } long a = Math.Abs(v.Value); return a > 500000 ? (long?)null : a; }
     }
 }
